@@ -1,0 +1,42 @@
+namespace C4Updater
+{
+	using System.Linq.Expressions;
+	using AppKit;
+	using Foundation;
+	using Common;
+	using Common.Properties;
+	using System.Net.Http;
+
+	static class MainClass
+	{
+		static void Main(string[] args)
+		{
+		}
+	}
+
+	/// <summary>
+	/// Exposes this delegate to the Objective-C runtime by that name.
+	/// </summary>
+	[Register("AppDelegate")]
+	public class AppDelegate : NSApplicationDelegate
+	{
+		public AppDelegate()
+		{
+		}
+
+		/// <summary>
+		/// Runs once the application has finished launching.
+		/// </summary>
+		public override void DidFinishLaunching(NSNotification notification)
+		{
+		}
+
+		public override void WillTerminate(NSNotification notification)
+		{
+		}
+
+		void ReleaseDesignerOutlets()
+		{
+		}
+	}
+}
