@@ -16,6 +16,9 @@ namespace C4Updater
 		public class PList : Dictionary<string, object>
     {
 
+        // The dictionary that holds this one, directly or through an array; null at the top.
+        public PList parent;
+
         public PList() : base()
         {
         }
@@ -115,6 +118,7 @@ namespace C4Updater
                                     if (typeElem.Name.LocalName == "dict")
                                     {
                                         PList itemDict = new PList();
+                                        itemDict.parent = dict;
                                         Parse(itemDict, typeElem.Elements());
                                         items.Add(itemDict);
                                     }
@@ -131,6 +135,7 @@ namespace C4Updater
 
                     case "dict":
                         PList subDict = new PList();
+                        subDict.parent = dict;
                         Parse(subDict, current.Elements());
                         dict[key] = subDict;
                         break;
@@ -144,6 +149,21 @@ namespace C4Updater
 
                 current = null;
             }
+        }
+
+        /// <summary>
+        /// The nearest dictionary above this one whose key holds exactly the given string, or null.
+        /// </summary>
+        public PList findParentByContent(string key, string value)
+        {
+            for (PList p = parent; p != null; p = p.parent)
+            {
+                if (p.ContainsKey(key) && p[key] as string == value)
+                {
+                    return p;
+                }
+            }
+            return null;
         }
 
         /// <summary>

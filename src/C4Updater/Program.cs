@@ -11,6 +11,8 @@ namespace C4Updater
 	{
 		static void Main(string[] args)
 		{
+			NSApplication.Init();
+			NSApplication.Main(args);
 		}
 	}
 
@@ -33,6 +35,8 @@ namespace C4Updater
 
 		public override void WillTerminate(NSNotification notification)
 		{
+			// Ends running c4_diag processes and deletes the downloaded and unpacked update.
+			(NSApplication.SharedApplication.MainWindow?.ContentViewController as ViewController)?.updater?.cleanup();
 		}
 
 		void ReleaseDesignerOutlets()

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.IO.Compression;
 using Properties = C4updater.Properties;
+using Common;
 
 namespace C4Updater
 {
@@ -44,7 +45,7 @@ namespace C4Updater
 
         private string exeExt;
 
-        public const string updateUrl = "http://updates.example/downloads/firmware/latest-v2";
+        public static readonly string updateUrl = Environment.GetEnvironmentVariable("C4UPDATER_URL") ?? "http://updates.example/downloads/firmware/latest-v2";
 
         public const ulong INVALID_VERSION = 0xFFFFFFFF;
         public const int PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS = 31;
@@ -78,6 +79,18 @@ namespace C4Updater
         public enum UpdateType { OnDeviceConnect, OnSearchForUpdate };
 
         TaskScheduler mainTaskScheduler;
+
+        // exeExt names the device tool (c4_diag.<exeExt>); version is this program's own version.
+        // Created on the main thread, whose scheduler receives the device tool's output.
+        public Updater(string exeExt, string version)
+        {
+            this.exeExt = exeExt;
+            GUIVersion = extractVersionFromString(version);
+            mainTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
+            log = File.CreateText(Path.Combine(Path.GetTempPath(), "C4Updater.log"));
+            log.AutoFlush = true;
+            print += log.Write;
+        }
 
         async Task<string> updateGetList()
         {
@@ -204,8 +217,8 @@ namespace C4Updater
             };
 
             // needed for awstool.exe which is dotnet app even on MSW, for printouts to be captured
-            process.StartInfo.EnvironmentVariables.Add("LANG", "C");
-            process.StartInfo.EnvironmentVariables.Add("LC_ALL", "C");
+            process.StartInfo.EnvironmentVariables["LANG"] = "C";
+            process.StartInfo.EnvironmentVariables["LC_ALL"] = "C";
             if (workingDir != null)
             {
                 process.StartInfo.WorkingDirectory = workingDir;
@@ -940,9 +953,10 @@ namespace C4Updater
         // delete the update path and internal variables
         public void pathCleanup()
         {
-            if (updateBinPath != null)
+            if (updateFolderPath != null)
             {
-                Directory.Delete(updateBinPath, true);
+                Directory.Delete(updateFolderPath, true);
+                updateFolderPath = null;
                     updateBinPath = null;
             }
 

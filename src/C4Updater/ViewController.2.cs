@@ -47,7 +47,7 @@ namespace C4Updater
 
         Timer fsWatchTimer;
         string fsTtyHash;
-        Updater updater;
+        internal Updater updater;
 
         public ViewController(nint handle) : base(handle)
         {
@@ -262,6 +262,7 @@ namespace C4Updater
         {
             sender.State = sender.State == NSCellStateValue.On ? NSCellStateValue.Off : NSCellStateValue.On;
             displayTextConsole(sender.State == NSCellStateValue.On);
+            updater.developmentMode = sender.State == NSCellStateValue.On;
         }
 
         void print(string text)
