@@ -116,7 +116,7 @@ namespace C4Updater.Tests
             app.Expect(messages.NoUpdatesAvailable);
             app.Send("OK");
             var zip = box.Package("01030100");
-            var notZip = box.Zip("update.txt", "update_bin/pkgid.txt");
+            var notZip = box.Zip("update.txt", ("update_bin/pkgid.txt", "01030100"));
             app.Send("Open");
             app.Expect("[openPanel] choose a path");
             app.Send(box.Folder);
@@ -131,7 +131,7 @@ namespace C4Updater.Tests
             Assert.Equal("1.3.1.0", box.DeviceVersion("c4a"));
 
             app.Send("Open");
-            app.Send(box.Zip("other.zip", "firmware/readme.txt"));
+            app.Send(box.Zip("other.zip", ("firmware/readme.txt", "no update")));
             app.Expect(messages.InvalidUpdate);
         }
 

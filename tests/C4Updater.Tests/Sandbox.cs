@@ -101,15 +101,15 @@ namespace C4Updater.Tests
             return zip;
         }
 
-        /// <summary>A zip holding these entries, each with its name as content.</summary>
-        public string Zip(string name, params string[] entries)
+        /// <summary>A zip holding these entries and their contents.</summary>
+        public string Zip(string name, params (string Entry, string Content)[] entries)
         {
             var zip = Path.Combine(Folder, name);
             using var archive = ZipFile.Open(zip, ZipArchiveMode.Create);
             foreach (var entry in entries)
             {
-                using var writer = new StreamWriter(archive.CreateEntry(entry).Open());
-                writer.Write(entry);
+                using var writer = new StreamWriter(archive.CreateEntry(entry.Entry).Open());
+                writer.Write(entry.Content);
             }
             return zip;
         }
