@@ -21,7 +21,7 @@ namespace C4Updater.Tests
             app.Expect("[scrollView] hidden");
             app.Expect("[window] title " + messages.MainTitle);
             app.Expect("[image] C4PleaseConnect");
-            Assert.True(SpinWait.SpinUntil(() => box.ServerLog.ToArray().Any(l => l.Contains("GET /latest-v2")), 5000));
+            Assert.True(SpinWait.SpinUntil(() => box.Served("latest-v2"), 5000));
 
             var second = box.Start();
             second.Expect("[alert] Informational: FYI | " + messages.AlreadyRunning + " | OK");

@@ -20,7 +20,7 @@ namespace C4Updater.Tests
         public string Temp => Path.Combine(Folder, "tmp");
         public string Devices => Path.Combine(Folder, "devices");
         public string Url { get; private set; }
-        public readonly List<string> ServerLog = new List<string>();
+        readonly List<string> serverLog = new List<string>();
 
         readonly string id = Guid.NewGuid().ToString("N").Substring(0, 6);
         readonly List<string> plugged = new List<string>();
@@ -34,9 +34,15 @@ namespace C4Updater.Tests
             Directory.CreateDirectory(Devices);
             if (!withServer) return;
             server = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Root, "stubs", "update-server"), "0" }, RedirectStandardOutput = true, RedirectStandardError = true });
-            server.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (ServerLog) ServerLog.Add(e.Data); };
+            server.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (serverLog) serverLog.Add(e.Data); };
             server.BeginErrorReadLine();
             Url = server.StandardOutput.ReadLine();
+        }
+
+        /// <summary>Whether the update server has answered a request for this path.</summary>
+        public bool Served(string path)
+        {
+            lock (serverLog) return serverLog.Any(l => l.Contains("GET /" + path + " "));
         }
 
         static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "C4Updater.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/')));
