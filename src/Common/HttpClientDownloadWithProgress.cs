@@ -72,10 +72,14 @@ namespace Common
 							{
 								await fileStream.WriteAsync(buffer, 0, read);
 								readBytes += read;
-								if (totalBytes > 0 && (int)(readBytes * 100 / totalBytes) != lastPercentage)
+								if (totalBytes > 0)
 								{
-									lastPercentage = (int)(readBytes * 100 / totalBytes);
-									DownloadProgressChanged?.Invoke(lastPercentage);
+									int percentage = (int)(readBytes * 100 / totalBytes);
+									if (percentage != lastPercentage)
+									{
+										lastPercentage = percentage;
+										DownloadProgressChanged?.Invoke(percentage);
+									}
 								}
 							}
 						}
