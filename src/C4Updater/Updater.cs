@@ -403,7 +403,7 @@ namespace C4Updater
                 removedDevices = (from p in deviceList
                     where !(from r in currentUSBDeviceList
                         let l = p.name.Equals(r)
-                        select l).Any()
+                        select l).Any(l => l)
                     select p).ToList();
             }
             else

@@ -51,6 +51,12 @@ namespace C4Updater.Tests
             Assert.DoesNotContain(app.Lines, l => l.Contains(box.Port("usb")));
 
             box.Unplug("c4a");
+            app.Expect(box.Port("c4a") + " has been removed");
+            app.Expect(Connected("1.3.0.0", "1.3.0.0"));
+            app.Send("Search for updates");
+            app.Expect(messages.SearchForUpdate + " | " + messages.NoUpdatesAvailable);
+            app.Send("OK");
+
             box.Unplug("c4b");
             app.Expect(box.Port("c4b") + " has been removed");
             app.Expect("[image] C4PleaseConnect");
