@@ -133,7 +133,7 @@ namespace C4Updater
                 }
                 else if (initiateNewSearch)
                 {
-                    result = await updateGetList();
+                    result = await (updateSearchTask = updateGetList());
                 }
                 else
                 {

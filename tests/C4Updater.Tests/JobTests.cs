@@ -90,9 +90,10 @@ namespace C4Updater.Tests
             app.Send("Search for updates");
             app.Expect("[Search for updates] disabled");
 
-            box.Plug("c4a", "1.2.1.0");
-            app.Expect(messages.NewUpdateSingle);
-            app.Send("No");
+            box.Plug("c4a", "1.3.0.0");
+            app.Expect(messages.NoUpdatesAvailable);
+            app.Send("OK");
+            box.Publish("1.4.0.0");
             app.Send("Search for updates");
             app.Expect(messages.SearchForUpdate + " | " + messages.NewUpdateSingle);
             app.Send("Yes");
@@ -101,6 +102,8 @@ namespace C4Updater.Tests
             app.Expect("[Search for updates] disabled");
             app.Expect(messages.SuccessfulUpdate);
             app.Send("OK");
+            app.Expect(Connected("1.4.0.0", "1.4.0.0"));
+            Assert.Equal("1.4.0.0", box.DeviceVersion("c4a"));
 
             box.Plug("c4b", "1.3.0.0");
             app.Expect(messages.MultipleDevices);

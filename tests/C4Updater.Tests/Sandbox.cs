@@ -33,7 +33,7 @@ namespace C4Updater.Tests
             Directory.CreateDirectory(Temp);
             Directory.CreateDirectory(Devices);
             if (!withServer) return;
-            server = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Root, "stubs", "update-server"), "0" }, RedirectStandardOutput = true, RedirectStandardError = true });
+            server = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Root, "stubs", "update-server"), "0" }, Environment = { ["TMPDIR"] = Folder }, RedirectStandardOutput = true, RedirectStandardError = true });
             server.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (serverLog) serverLog.Add(e.Data); };
             server.BeginErrorReadLine();
             Url = server.StandardOutput.ReadLine();
@@ -43,6 +43,15 @@ namespace C4Updater.Tests
         public bool Served(string path)
         {
             lock (serverLog) return serverLog.Any(l => l.Contains("GET /" + path + " "));
+        }
+
+        /// <summary>Adds a firmware package of this version to the served update list.</summary>
+        public void Publish(string version)
+        {
+            var served = Directory.GetDirectories(Folder, "c4-update-server-*").Single();
+            var pkgid = string.Concat(version.Split('.').Select(p => int.Parse(p).ToString("x2")));
+            File.Copy(Package(pkgid), Path.Combine(served, "fw" + pkgid + ".zip"));
+            File.AppendAllText(Path.Combine(served, "latest-v2"), "fw " + version + " " + Url.Replace("latest-v2", "fw" + pkgid + ".zip") + "\n");
         }
 
         static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "C4Updater.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/')));
