@@ -1059,8 +1059,11 @@ namespace C4Updater
         {
 			foreach (var process in processList.ToList())
             {
+                // wait for the exit alone: the Exited handler and a wait without timeout also wait
+                // for the output handlers, which need this (the main) thread
+                process.EnableRaisingEvents = false;
                 process.Kill();
-                process.WaitForExit();
+                process.WaitForExit(5000);
             }
 
             try

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using C4updater.Properties;
 using Xunit;
@@ -231,19 +232,26 @@ namespace C4Updater.Tests
         }
 
         [Fact]
-        public void QuitDeletesTheDownloadedAndUnpackedUpdate()
+        public void QuitDuringAnUpdateStopsTheToolAndDeletesTheUpdate()
         {
             using var box = new Sandbox();
             var app = box.Start();
             box.Plug("c4a", "1.2.1.0");
             app.Expect(messages.NewUpdateSingle);
             app.Send("Yes");
-            app.Expect(messages.SuccessfulUpdate);
-            app.Send("OK");
+            app.Expect("Running update on");
             Assert.Equal(2, Directory.GetFileSystemEntries(box.Temp, "tmp*").Length);
 
+            var watch = Stopwatch.StartNew();
             Assert.Equal(0, app.Quit());
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 5);
             Assert.Empty(Directory.GetFileSystemEntries(box.Temp, "tmp*"));
+            Assert.DoesNotContain(Directory.GetDirectories("/proc"), dir => CommandLine(dir).Contains(box.Port("c4a")));
+        }
+
+        static string CommandLine(string proc)
+        {
+            try { return File.ReadAllText(proc + "/cmdline"); } catch (IOException) { return ""; }
         }
     }
 }
