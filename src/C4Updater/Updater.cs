@@ -110,9 +110,10 @@ namespace C4Updater
             {
                 var r = updateGetList();
                 return r.Result;
-            } catch (Exception e)
+            } catch (AggregateException e)
             {
-                return null;
+                // the caller's check reports why the list could not be read
+                throw e.InnerException;
             }
         }
 
@@ -145,7 +146,7 @@ namespace C4Updater
                 {
                     newestUpdate = null;
 
-                    foreach (String line in result.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (String line in result.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         var sa = line.Split();
                         var offset = sa.Length == 2 ? 0 : 1;
@@ -251,7 +252,7 @@ namespace C4Updater
                 try
                 {
                 Process p = (Process)sender;
-                processList.Remove(p);
+                lock (processList) processList.Remove(p);
                 p.WaitForExit();
                 tcs.SetResult(p.ExitCode);
                 p.Dispose();
@@ -264,17 +265,19 @@ namespace C4Updater
 
             try
             {
+                // listed before it starts, so a quick exit finds it to remove
+                lock (processList) processList.Add(process);
                 process.Start();
                 if (stdoutHandler != null)
                 {
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
                 }
-                processList.Add(process);
             }
             catch (Exception e)
             {
                 print("Error starting process " + fileName + ": " + e.Message + "\n");
+                lock (processList) processList.Remove(process);
                 tcs.SetResult(-1);
                 process.Dispose();
             }
@@ -1057,7 +1060,7 @@ namespace C4Updater
 
         public void cleanup()
         {
-			foreach (var process in processList.ToList())
+			lock (processList) foreach (var process in processList.ToList())
             {
                 // wait for the exit alone: the Exited handler and a wait without timeout also wait
                 // for the output handlers, which need this (the main) thread

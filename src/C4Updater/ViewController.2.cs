@@ -313,6 +313,9 @@ namespace C4Updater
                     // marshalled to the main thread because AppKit views are not thread-safe.
                     InvokeOnMainThread(getUSBDevices);
                 }
+                // Dispose leaves the output stream that was read to its reader
+                ((Process)sender).StandardOutput.Dispose();
+                ((Process)sender).Dispose();
             };
         }
 
@@ -349,6 +352,7 @@ namespace C4Updater
                 // The output is read to the end before waiting on the process. Waiting first could
                 // block if ioreg fills the redirected stdout pipe.
                 process.WaitForExit();
+                process.StandardOutput.Dispose();
                 process.Dispose();
 
             PList plist = new PList(xml);

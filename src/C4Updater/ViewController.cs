@@ -92,15 +92,16 @@ namespace C4Updater
             };
         }
 
+        // the console keeps its text until it would grow past this many characters
+        const int consoleMaxLength = 1000000;
+
         private void consoleWrite(string text)
         {
             // textView is dereferenced here before the null check on the next line, so that check
             // cannot prevent an exception.
             textView.Update();
 
-            // MarkedRange is normally empty, so in most cases the log is wiped before each append.
-            // Only the current text survives.
-            if ((textView != null) && (textView.TextStorage != null) && (textView.TextStorage.Length + text.Length > textView.MarkedRange.Length))
+            if ((textView != null) && (textView.TextStorage != null) && (textView.TextStorage.Length + text.Length > consoleMaxLength))
             {
                 textView.TextStorage.DeleteRange(new NSRange(0, textView.TextStorage.Length));
                 textView.Value = "";
@@ -275,12 +276,11 @@ namespace C4Updater
 							try
 							{
 								int serialChunks = DeviceUpdater.GetMediaSerialChunks(ComPort);
-								// Zero chunks means no serial can be read. The device page is then
-								// never marked attached, because the return skips the UI updates
-								// below.
+								// Zero chunks means no serial can be read. The device is then
+								// attached without one.
 								if (serialChunks == 0)
 								{ //Number of chunks is zero, so, sorry but we can't do anything.
-									return;
+									goto attach;
 								}
 
 								// Up to serialChunks read attempts, stopping at the first reply
@@ -299,15 +299,15 @@ namespace C4Updater
 									break; //We got the result, so get out of the loop.
 								}
 								// The reply needs the device name in lines[0] and the numeric
-								// serial in lines[1]. Any failure here returns early, with the
-								// same effect on the UI as above.
+								// serial in lines[1]. Any failure here attaches the device
+								// without a serial, as above.
 								if ((lines == null) || (lines.Length < 2))
 								{
-									return;
+									goto attach;
 								}
 								if (UInt32.TryParse(lines[1], out serialNumRemote) == false)
 								{
-									return;
+									goto attach;
 								}
 								// Packages are looked up under working/pak-common relative to the
 								// current working directory, not the app bundle.
@@ -318,7 +318,7 @@ namespace C4Updater
 								}
 								else
 								{
-									return;
+									goto attach;
 								}
 
 								DirectoryInfo pakDir = null;
@@ -328,7 +328,7 @@ namespace C4Updater
 								}
 								else
 								{
-									return;
+									goto attach;
 								}
 								int compatibleDeviceCount = 0;
 								// First pass: count pak XML files whose device list names this
@@ -387,7 +387,7 @@ namespace C4Updater
 								}
 								if (compatibleDeviceCount < 1)
 								{
-									return;
+									goto attach;
 								}
 								// Second pass: search for a file whose serial matches the remote
 								// one. It runs once per compatible file found, repeating the same
@@ -432,10 +432,9 @@ namespace C4Updater
 														if (serialNumLocal == serialNumRemote)
 														{ //Then we have a match, process the file...
 															// The first matching package is applied, and the
-															// return also skips the attach UI updates at the
-															// end.
+															// device is attached.
 															DeviceUpdater.UpdatemMediaSerial(ComPort, pakDir.GetFiles("*.xml")[j].FullName);
-															return;
+															goto attach;
 														}
 													}
 												}
@@ -496,7 +495,7 @@ namespace C4Updater
 														if (serialNumLocal == serialNumRemote)
 														{
 															DeviceUpdater.UpdatemMediaSerial(ComPort, lst[k]);
-															break;
+															goto attach;
 														}
 
 														//Time to parse second level, we have gone too deep in case of a single file like 1.0.0.0
@@ -548,11 +547,11 @@ namespace C4Updater
 															node = node.NextSibling;
 														}
 														// A non-null node here means the inner entry loop
-														// broke on a match, so the search over this list
-														// stops.
+														// broke on a match, so the search stops and the
+														// device is attached.
 														if (node != null)
 														{
-															break;
+															goto attach;
 														}
 													}
 												}
@@ -573,6 +572,7 @@ namespace C4Updater
 							}
 							/**CODE TO SET MEDIA SERIAL NUMBER *END***/
 							
+                            attach:
                             setDevConfigInProgress(ComPort, true);
                             configPage.isDeviceAttached(true);
                             configPage.ContentVisible = true;
@@ -722,7 +722,7 @@ namespace C4Updater
             {
                 textView.Update();
 
-                if ((textView != null) && (textView.TextStorage != null) && (textView.TextStorage.Length + text.Length > textView.MarkedRange.Length))
+                if ((textView != null) && (textView.TextStorage != null) && (textView.TextStorage.Length + text.Length > consoleMaxLength))
                 {
                     textView.TextStorage.DeleteRange(new NSRange(0, textView.TextStorage.Length));
                     textView.Value = "";

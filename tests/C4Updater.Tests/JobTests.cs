@@ -229,6 +229,10 @@ namespace C4Updater.Tests
             app.Send("Yes");
             app.Expect("[alert] Critical: " + messages.UpdateResults + " | " + messages.FailedUpdate);
             Assert.Equal("1.2.1.0", box.DeviceVersion("c4a"));
+            app.Send("OK");
+            Assert.Equal(0, app.Quit());
+
+            box.Start().Expect("ERROR while checking for updates:\\nConnection refused");
         }
 
         [Fact]
