@@ -133,6 +133,7 @@ namespace Common
                     {
                         this.logger.WriteLine("DeviceUpdater: -> GetDeviceConfig Success!", LogType.DEBUG);
                         this.logger.WriteLine("DeviceUpdater: -> " + Result.data.ToString(), LogType.DEBUG);
+                        savedDevice.config = Result.data;
 
                         SetStatusBarMessage(savedDevice.ComPort, StatusBarMessageEnum.StatusQueryVersion, new StatusBarMessageArgs { ComPort = savedDevice.ComPort });
                         UpdateResult = await deviceConnection.QueryPackageID(ComPort);
@@ -218,6 +219,7 @@ namespace Common
                     {
                         this.logger.WriteLine("DeviceUpdater: New Device connected! GetDeviceConfig Success");
                         this.logger.WriteLine("DeviceUpdater: Config Result=" + ConfigQueryResult.data.ToString());
+                        device.config = ConfigQueryResult.data;
 
                         SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusQueryVersion, new StatusBarMessageArgs { ComPort = ComPort });
 

@@ -562,14 +562,15 @@ namespace Common {
                     try {
                         
                         // The value is taken to be the node's first child. A node without children
-                        // makes NodeValue null; that error is caught, logged, and the loop carries
-                        // on to the next member.
+                        // makes NodeValue null; that error is logged and thrown on, so SaveXML
+                        // leaves the file as it was.
                         XmlNode NodeValue = Node.FirstChild;
                     Console.WriteLine("Got NodeValue: " + NodeValue.InnerText);
                     NodeValue.InnerText = Member.Value;
                     Console.WriteLine("Changed NodeValue to: " + NodeValue.InnerText);
                     } catch(Exception ex) {
                         Console.WriteLine(ex);
+                        throw;
                     }
                 }
             }
