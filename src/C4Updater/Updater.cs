@@ -48,7 +48,7 @@ namespace C4Updater
         public static readonly string updateUrl = Environment.GetEnvironmentVariable("C4UPDATER_URL") ?? "http://updates.example/downloads/firmware/latest-v2";
 
         public const ulong INVALID_VERSION = 0xFFFFFFFF;
-        public const int PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS = 31;
+        public const int PROGRESSBAR_STEPS_DURING_UPDATE_WITHOUT_PROMPTS = 31;
         private ulong extractedPkgid;
 
         int progressSteps;
@@ -797,7 +797,7 @@ namespace C4Updater
             ProgressSetValue(0);
 
             // there is a fixed number of steps plus the prompt pushes
-            progressSteps = updateGetNumPrompts() + PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS;
+            progressSteps = updateGetNumPrompts() + PROGRESSBAR_STEPS_DURING_UPDATE_WITHOUT_PROMPTS;
 
             // Either udpdate one device...
             if (singleDevice != null)

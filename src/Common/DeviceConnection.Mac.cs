@@ -35,7 +35,7 @@ internal class DeviceConnection
 		}
 	}
 
-	public static int PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS = 1;
+	public static int PROGRESSBAR_STEPS_DURING_UPDATE_WITHOUT_PROMPTS = 1;
 
 	/// <summary>Private constructor to prevent from instantiation.</summary>
 	private DeviceConnection() {}
