@@ -423,7 +423,6 @@ namespace C4Updater
                     {
 	                    deviceEvent(DeviceEvent.DeviceRemoved, dev);
 
-                        var m = dev.menu;
                         dev.menu = null;
                         deviceList.Remove(dev);
                         print(dev.name + " has been removed\n");
