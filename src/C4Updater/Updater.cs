@@ -988,8 +988,8 @@ namespace C4Updater
                     ProgressSetMax(100);
                     using (var client = new HttpClientDownloadWithProgress(newestUpdate.path, zipFile))
                     {
-                        client.DownloadProgressChanged += wc_DownloadProgressChanged;
-                        client.DownloadFileCompleted += wc_DownloadCompleted;
+                        client.DownloadProgressChanged += client_DownloadProgressChanged;
+                        client.DownloadFileCompleted += client_DownloadCompleted;
                         rt = await client.StartDownload();
                     }
                 }
@@ -1002,12 +1002,12 @@ namespace C4Updater
             return rt;
         }
 
-        void wc_DownloadProgressChanged(Int32 progress)
+        void client_DownloadProgressChanged(Int32 progress)
         {
             ProgressSetValue(progress);
         }
 
-        private void wc_DownloadCompleted(bool success, System.Net.HttpStatusCode statusCode, bool IsSuccessStatusCode)
+        private void client_DownloadCompleted(bool success, System.Net.HttpStatusCode statusCode, bool IsSuccessStatusCode)
         {
             if (!success)
             {
