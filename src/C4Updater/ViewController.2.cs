@@ -70,8 +70,8 @@ namespace C4Updater
             //Timer
             fsWatchTimer = new Timer(fsWatchTimerEvent, null, 0, 500);
 
-            // The updater is told this app's own CFBundleVersion under the name "app".
-            updater = new Updater("app", ((NSObject)NSBundle.MainBundle.InfoDictionary.ValueForKey(new NSString("CFBundleVersion"))).ToString());
+            // The updater runs the device tool as c4_diag.app and is told this app's own CFBundleVersion.
+            updater = new Updater("app", NSBundle.MainBundle.InfoDictionary.ValueForKey(new NSString("CFBundleVersion")).ToString());
             updater.print += print;
             updater.ProgressSetMax += (int max) => { progressBar.MaxValue = max; };
             updater.ProgressSetValue += (int val) => { progressBar.DoubleValue = val; };
