@@ -18,7 +18,7 @@ namespace Common {
         private ulong newestSoftwareUpdateVersion;
         private string newestSoftwareUpdateURL;
 
-        private ulong downloadedFirmwareUpdateVesion;
+        private ulong downloadedFirmwareUpdateVersion;
         private string downloadedFirmwareUpdatePath;
 
         private Logger logger = new Logger("API Connection");
